@@ -150,7 +150,14 @@ namespace DataTACLib
             DAY = 14,
             DAY_FROM_HOURS = 15,
             RPM = 16,
-            TENTH_RPM = 17
+            TENTH_RPM = 17,
+            // Names used by the HMI settings (dataFunction)
+            RAW = NONE,
+            PROCENT = PERCENT,
+            FLOAT = 18,
+            SIGNED_FLOAT = 19,
+            DIGITS = 20,
+            SIGNED_DIGITS = 21
         }
 
         /// <summary>
@@ -309,9 +316,11 @@ namespace DataTACLib
         /// </summary>
         public DataTAC()
         {
-            // Remove prefix "file:\" because of producing an error of Directory not found for "Directory.CreateDirectory"
+            // Remove prefix "file:\" (Mono: "file:" before "/") because of producing an error of Directory not found for "Directory.CreateDirectory"
             if (m_sDirApp.IndexOf(@"file:\") == 0)
                 m_sDirApp = m_sDirApp.Remove(0, 6);
+            else if (m_sDirApp.IndexOf("file:/") == 0)
+                m_sDirApp = m_sDirApp.Remove(0, 5);
 
             MODBUS_MASTER = true;
 

@@ -201,7 +201,7 @@ namespace IxteTix
                 sValue = m_dataTAC.m_zalleTo.GetSerialNumberFromRegisters();
             else
             {
-                if (TYPE == PARAMETER_TYPE.TEXT && m_nLength >= 2 && !m_dataTAC.GetRegisterText(out sValue, m_nRegister, m_nLength))
+                if (TYPE == PARAMETER_TYPE.TEXT && m_nLength >= 2 && !m_dataTAC.GetRegisterText(ref sValue, m_nRegister, m_nLength))
                     return false;
                 if (TYPE != PARAMETER_TYPE.TEXT)
                 {
@@ -250,7 +250,7 @@ namespace IxteTix
                 if (m_dataTAC.IsInternalValue(sMinOrMaxValue.Substring(1)))
                     nLimitValue = Convert.ToInt32(m_dataTAC.GetInternalValue(sMinOrMaxValue.Substring(1)));
                 else
-                    return m_dataTAC.GetRegisterValue(ref nLimitValue, Convert.ToUInt16(sMinOrMaxValue.Substring(1)), m_nLength == 2, m_dataTAC.DEVICE_ADDRESS);
+                    return m_dataTAC.GetRegisterValue(ref nLimitValue, Convert.ToUInt16(sMinOrMaxValue.Substring(1)), m_nLength == 2);
             }
             else if( sMinOrMaxValue != "" )
                 nLimitValue = ConvertExpressionToDataValue(sMinOrMaxValue, true);

@@ -54,6 +54,7 @@ namespace TACMonitor
         protected int m_nIndexList;
         protected ArrayList m_arListReg = new ArrayList();
         private Timer timerWaitMaster;
+        private Timer timer_log;
         protected XmlDocument m_docConfig;
         protected bool m_bWriteAfterLoad = false;
         private short m_nDiscoverRequest = -1;
@@ -111,14 +112,20 @@ namespace TACMonitor
             this.comboBox_Parity.Text = "None";
             this.textBox_Address.Text = "1";
 
-            // CodeBase is a file URI, so the directory string starts with "file:\". Those 6
-            // characters are removed to get a plain path.
+            // CodeBase is a file URI, so the directory string starts with "file:\" (under Mono
+            // "file:/"). The prefix is removed to get a plain path.
             if (m_sDirApp.IndexOf("file:\\") == 0)
             {
                 m_sDirApp = m_sDirApp.Remove(0, 6);
             }
+            else if (m_sDirApp.IndexOf("file:/") == 0)
+            {
+                m_sDirApp = m_sDirApp.Remove(0, 5);
+            }
             this.LoadDoc(m_sDirApp + "\\Config.xml");
             m_dataTAC.m_modbus.SetOffsetAddress(40001);
+            // The Write Values popup reaches the board through dataFunction.
+            dataFunction.DATA_TAC = m_dataTAC;
         }
 
         private void comboBox_Speed_SelectedIndexChanged(object sender, EventArgs e)
@@ -286,6 +293,7 @@ namespace TACMonitor
             // Flipping before them would invert every control.
             m_bContinue = (m_bContinue == false);
             this.timer_Polling.Enabled = m_bContinue;
+            this.timer_log.Enabled = m_bContinue;
 
             if (m_bContinue)
             {
@@ -386,7 +394,7 @@ namespace TACMonitor
         public bool CheckReadModbusTimeout()
         {
             Queue<ushort> qRegister = new Queue<ushort>();
-            bool bGlobalTimeout = m_dataTAC.CheckReadModbusTimeout(out qRegister);
+            bool bGlobalTimeout = m_dataTAC.CheckReadModbusTimeout(ref qRegister);
             if (qRegister.Count > 0)
             {
                 string sMsg = "";
@@ -401,7 +409,7 @@ namespace TACMonitor
         public bool CheckWriteModbusTimeout()
         {
             Queue<ushort> qRegister = new Queue<ushort>();
-            bool bGlobalTimeout = m_dataTAC.CheckWriteModbusTimeout(out qRegister);
+            bool bGlobalTimeout = m_dataTAC.CheckWriteModbusTimeout(ref qRegister);
             if (qRegister.Count > 0)
             {
                 string sMsg = "";
@@ -471,7 +479,7 @@ namespace TACMonitor
             int nRegister = Convert.ToInt32(item.SubItems[0].Text);
             // The list Tag holds the Visu ModbusType (default 3) and is passed as the register
             // class. The INT32 flag selects a two-register read.
-            if (m_dataTAC.GetRegisterValue(out nValRead, (ushort)nRegister, UserListView.GetItemType(item) == TYPE_REG.INT32, Convert.ToInt16(userListView.Tag.ToString())))
+            if (m_dataTAC.GetRegisterValue(ref nValRead, (ushort)nRegister, UserListView.GetItemType(item) == TYPE_REG.INT32, Convert.ToInt16(userListView.Tag.ToString())))
             {
                 // Blue marks a value written from the list but not yet read back. The first
                 // successful read restores the normal colour.
@@ -1479,6 +1487,7 @@ namespace TACMonitor
             this.timerWriteCB = new Timer(this.components);
             this.timerPort = new Timer(this.components);
             this.timerWaitMaster = new Timer(this.components);
+            this.timer_log = new Timer(this.components);
             this.tabPageConfig = new System.Windows.Forms.TabPage();
             this.label1 = new System.Windows.Forms.Label();
             this.textBoxPollingTick = new System.Windows.Forms.TextBox();
@@ -1598,6 +1607,11 @@ namespace TACMonitor
             // timerDiscover
             // 
             this.timerDiscover.Tick += new EventHandler(this.timerDiscover_Tick);
+            // 
+            // timer_log
+            // 
+            this.timer_log.Interval = 1000;
+            this.timer_log.Tick += new EventHandler(this.timer_log_Tick);
             // 
             // timerPort
             // 

@@ -47,6 +47,8 @@ namespace TACMonitor
             InitializeComponent();
             if (m_sDirApp.IndexOf("file:\\") == 0)
                 m_sDirApp = m_sDirApp.Remove(0, 6);
+            else if (m_sDirApp.IndexOf("file:/") == 0)
+                m_sDirApp = m_sDirApp.Remove(0, 5);
             m_sUnzippedFolder = m_sDirApp + "\\TempTACMonitor";
 
             string sType = "";
@@ -175,17 +177,17 @@ namespace TACMonitor
                 string s = list[i].ToLower();
                 if (s.Contains("_app_"))
                 {
-                    sApp = s.Substring(s.LastIndexOf('\\') + 1);
+                    sApp = Path.GetFileName(s);
                     sVS = sApp.Substring(0, sApp.LastIndexOf('.'));
                     sVS = sVS.Substring(sApp.IndexOf('v') + 1);
                 }
                 else if (s.Contains("_xeeprom_"))
                 {
-                    sxEEPROM = s.Substring(s.LastIndexOf('\\') + 1);
+                    sxEEPROM = Path.GetFileName(s);
                 }
                 else if (s.Contains("iprog-28tac6") && (m_nCID == 26006))
                 {
-                    sApp = s.Substring(s.LastIndexOf('\\') + 1);
+                    sApp = Path.GetFileName(s);
                 }
                 timerCheckUnzippedFiles.Enabled = false;
                 buttonUpgrade.Enabled = true;
