@@ -814,13 +814,11 @@ namespace DataTACLib
         }
 
         /// <summary>
-        /// Returns the last value received for a register, or the simulated value. nValue is set to
-        /// 0 first, so a caller's own default (often -2) is lost and a missing value reads as 0.
+        /// Returns the last value received for a register, or the simulated value. A missing value
+        /// leaves nValue as the caller set it.
         /// </summary>
         protected bool GetRegisterValueReceived(ushort nAddress, ushort nRegister, ref short nValue, bool bFromMaster = false, bool bCheckWriting = false)
         {
-            nValue = 0;
-
             if (m_bSimMode)
             {
                 nValue = (short)GetSimValue(nRegister, false);
@@ -1785,11 +1783,11 @@ namespace DataTACLib
                 if (!bResendAfterTimeout)
                 {
                     short nIndex = -1;
-                    // Only the newest queued entry for this register is examined. If it still
-                    // holds 1, any new request for that register is dropped, whatever its value.
+                    // Only the newest queued entry for this register is examined. If it already
+                    // holds the new value, the request is a duplicate and is dropped.
                     for (short nCountRegWrite = (short)(m_arRegistersToWrite.Count - 1); nIndex < 0 && nCountRegWrite >= 0; nCountRegWrite--)
                     {
-                        if (m_arRegistersToWrite[nCountRegWrite] == nRegister && m_arValuesToWrite[nCountRegWrite] == 1)
+                        if (m_arRegistersToWrite[nCountRegWrite] == nRegister && m_arValuesToWrite[nCountRegWrite] == nValue)
                             return;
                         else if (m_arRegistersToWrite[nCountRegWrite] == nRegister)
                             nIndex = nCountRegWrite;
@@ -2378,11 +2376,10 @@ namespace DataTACLib
 
         public int GetMaintenancePeriodRest(bool b3MonthOr12)
         {
-            // Clamped at 0. Integer division already truncates, so 1138 h remaining gives 1138 /
-            // 24 = 47 days.
+            // Clamped at 0, rounded to the nearest day: 1140 h remaining gives 48 days.
             int iValue = Math.Max(0, GetMaintenancePeriodSet(b3MonthOr12) - GetMaintenancePeriodActual(b3MonthOr12));
 
-            return (int)(iValue / 24 + 0.5);
+            return (int)(iValue / 24.0 + 0.5);
         }
 
         public void ResetMaintenanceHours(bool b3MonthOr12)
@@ -2633,7 +2630,7 @@ namespace DataTACLib
 
         public double GetT8()
         {
-            ushort nReg = 40161;
+            ushort nReg = 40162;
 
             short nValue = -2;
 
@@ -3490,9 +3487,13 @@ namespace DataTACLib
                         break;
                     }
 
-                    // A range is also closed once it spans 120 registers.
+                    // A range is also closed once it spans 120 registers; the next range starts
+                    // after its last register.
                     if (m_arRegToSave[nRegisterIndexEnd] - m_arRegToSave[nRegisterIndexStart] + 1 >= 120)
+                    {
+                        nIndexRegister++;
                         break;
+                    }
                 }
 
                 m_arRegToSaveStart.Add(m_arRegToSave[nRegisterIndexStart]);
@@ -4442,15 +4443,16 @@ namespace DataTACLib
                 // Another operation found => compute the rest of the expression
                 if (cBase == '+' || cBase == '*' || cBase == '/' || cBase == 'é' || cBase == '|')
                 {
-                    string sSplitValue = sExpression.Substring(nIndexOperand + 1);
+                    // The rest is the text before the operator (left) or after it (right).
+                    string sSplitValue = bLeft ? sExpression.Substring(0, nIndexOperand) : sExpression.Substring(nIndexOperand + 1);
                     double dResult = ComputeExpression(sSplitValue, bBoolean, dUnitFactor, valueType);
                     if (dResult == DataTAC.EXP_ERROR_CODE)
                         return DataTAC.EXP_ERROR_CODE;
 
                     sOperand = string.Format("{0:0.0}", dResult);
-                    // The operand now runs to the end of the string, so nothing after it is kept
-                    // when splicing.
-                    nIndexJump = (short)sExpression.Length;
+                    // The operand now runs to the start (left) or the end (right) of the string,
+                    // so nothing beyond it is kept when splicing.
+                    nIndexJump = (short)(bLeft ? 0 : sExpression.Length);
                     break;
                 }
 

@@ -175,9 +175,8 @@ namespace ZalleTo
             for (short i = (short)(sArray.Length - 1); i >= 0; i--)
             {
                 int m = Convert.ToInt32(sArray[i]);
-                // The loop stops before the last index, so arVmax's final entry never takes part
-                // in the weighting.
-                for (short j = (short)(i + 1); j < sArray.Length - 1; j++)
+                // Each field weighs the product of the maxima after it.
+                for (short j = (short)(i + 1); j < sArray.Length; j++)
                 {
                     m *= arVmax[j];
                 }

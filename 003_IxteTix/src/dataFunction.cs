@@ -423,11 +423,12 @@ namespace IxteTix
             // their limits are written in raw units rather than display units.
             double dSCALE_FACTOR = bForLimitValue && (m_nBitMask >= 0 || TYPE == PARAMETER_TYPE.HOUR || TYPE == PARAMETER_TYPE.DAY) ? 1 : SCALE_FACTOR;
 
-            // Adding half the sign before truncating rounds to nearest away from zero, e.g. input
-            // 2.37 with scale 0.1 and offset 0 gives 23.7 + 0.5 = 24.2, truncated to 24. Commas
-            // and dots are both mapped to the current culture's decimal separator first, so either
-            // can be typed.
-            int nValue = (int)((Convert.ToDouble(sEditedValue.Replace(",", ".").Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator)) - m_dOffset) / dSCALE_FACTOR + 0.5 * Math.Sign(Convert.ToDouble(sEditedValue)));
+            // Adding half the sign of the scaled quantity before truncating rounds to nearest away
+            // from zero, e.g. input 2.37 with scale 0.1 and offset 0 gives 23.7 + 0.5 = 24.2,
+            // truncated to 24. Commas and dots are both mapped to the current culture's decimal
+            // separator first, so either can be typed.
+            double dScaled = (Convert.ToDouble(sEditedValue.Replace(",", ".").Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator)) - m_dOffset) / dSCALE_FACTOR;
+            int nValue = (int)(dScaled + 0.5 * Math.Sign(dScaled));
             if (m_nBitMask >= 0)
                 nValue = (Int16)(nValue & m_nBitMask);
             return nValue;

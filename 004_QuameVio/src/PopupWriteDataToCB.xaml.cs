@@ -366,12 +366,14 @@ namespace QuameVio
                 if (!dataFunction.DATA_TAC.GetRegisterValue(ref nValueRead, datalog.REGISTER, datalog.LENGTH == 2))
                 {
                     // A read that keeps failing ends the whole step with a timeout once 2000000
-                    // tries are reached.
+                    // tries are reached; until then the same entry is read again on the next tick.
                     if (++m_nQTryRead > 2000000)
                     {
                         bStop = true;
                         labelInstruction.Content = IxteTix.Properties.Resources.ID_FAILURE_TIMEOUT;
                     }
+                    bGoOn = false;
+                    continue;
                 }
                 else
                 {
@@ -439,8 +441,13 @@ namespace QuameVio
 
                         listReadBackError.Items.Add(m_listDataWrite[m_nIndexDataReadBack].REGISTER + "\t" + IxteTix.Properties.Resources.ID_VALUE_EXPECTED + ":" + m_mapDataReadPrev[m_listDataWrite[m_nIndexDataReadBack].REGISTER] + " , " + IxteTix.Properties.Resources.ID_VALUE_READ + ":" + nValueRead);
                     }
-                    else
-                        m_nQTryRead = 0;
+                    else if (nValueRead != m_mapDataReadPrev[m_listDataWrite[m_nIndexDataReadBack].REGISTER])
+                    {
+                        // A mismatch under the limit: the same register is read again on a later tick.
+                        m_timerDataReadBack.IsEnabled = true;
+                        return;
+                    }
+                    m_nQTryRead = 0;
 
                     m_nIndexDataReadBack++;
                     m_timerDataReadBack.IsEnabled = (m_nIndexDataReadBack < m_listDataWrite.Count);

@@ -546,10 +546,9 @@ namespace TACMonitor
                     {
                         try
                         {
-                            // The value is truncated to 16 bits before writing. "40000" becomes
-                            // -25536 (0x9C40). Text outside the Int32 range or not a number is
-                            // skipped by the catches.
-                            nValToWrite = (short)Convert.ToInt32(list.Items[index].SubItems[2].Text);
+                            // Text outside the Int32 range or not a number is skipped by the
+                            // catches.
+                            nValToWrite = Convert.ToInt32(list.Items[index].SubItems[2].Text);
                             this.WriteRegister(nValToWrite, (ushort)Convert.ToInt32(list.Items[index].SubItems[0].Text), (ushort)Convert.ToInt32(this.textBox_Address.Text), UserListView.GetItemType(list.Items[index]));
                         }
                         catch (OverflowException)
