@@ -71,6 +71,7 @@ namespace ModbusLib
         int m_nLastBlockStart = -1;
         int m_nLastInputBlockStart = -1;
         ushort[] m_arTableSlave = new ushort[0];
+        Dictionary<ushort, ushort> m_mapStagedWrites = new Dictionary<ushort, ushort>();
         ushort[] m_arIds = null;
 
         Thread m_thread = null;
@@ -296,6 +297,7 @@ namespace ModbusLib
                 m_nLastBlockStart = -1;
                 m_nLastInputBlockStart = -1;
                 m_arTableSlave = new ushort[0];
+                m_mapStagedWrites.Clear();
             }
         }
 
@@ -338,18 +340,20 @@ namespace ModbusLib
         /// <summary>
         /// Slave mode: the table the master reads from us with function 3 at protocol address 0.
         /// [0] first register wanted, [1] how many, [2] N staged writes, then N pairs (register,
-        /// value).
+        /// value). Staged writes the master has not fetched yet stay in the new table.
         /// </summary>
         public void BuildTableSlave(ushort nAddress, ushort nStartRegister, short nQRegister, List<ushort> arRegsNum, List<ushort> arRegsVal)
         {
-            List<ushort> arTable = new List<ushort> { nStartRegister, (ushort)Math.Max((short)0, nQRegister), (ushort)arRegsNum.Count };
-            for (int nIndex = 0; nIndex < arRegsNum.Count; nIndex++)
-            {
-                arTable.Add(arRegsNum[nIndex]);
-                arTable.Add(arRegsVal[nIndex]);
-            }
             lock (m_lock)
             {
+                for (int nIndex = 0; nIndex < arRegsNum.Count; nIndex++)
+                    m_mapStagedWrites[arRegsNum[nIndex]] = arRegsVal[nIndex];
+                List<ushort> arTable = new List<ushort> { nStartRegister, (ushort)Math.Max((short)0, nQRegister), (ushort)m_mapStagedWrites.Count };
+                foreach (KeyValuePair<ushort, ushort> kvp in m_mapStagedWrites)
+                {
+                    arTable.Add(kvp.Key);
+                    arTable.Add(kvp.Value);
+                }
                 m_arTableSlave = arTable.ToArray();
             }
         }
@@ -462,7 +466,9 @@ namespace ModbusLib
             }
             catch (IOException e)
             {
-                bool bTimeout = e.InnerException is SocketException && ((SocketException)e.InnerException).SocketErrorCode == SocketError.TimedOut;
+                // Mono reports a receive timeout as WouldBlock
+                SocketException socketException = e.InnerException as SocketException;
+                bool bTimeout = socketException != null && (socketException.SocketErrorCode == SocketError.TimedOut || socketException.SocketErrorCode == SocketError.WouldBlock);
                 if (!bTimeout)
                 {
                     m_tcpClient.Close();
@@ -606,7 +612,10 @@ namespace ModbusLib
                     }
                     // The staged writes are handed over once
                     if (nProtocolAddress <= 2 && nProtocolAddress + nCount > 2 && m_arTableSlave.Length > 2)
+                    {
                         m_arTableSlave = m_arTableSlave.Take(3).Select((n, i) => i == 2 ? (ushort)0 : n).ToArray();
+                        m_mapStagedWrites.Clear();
+                    }
                 }
                 m_modbusEventHandler.OnComException(1, "Table read by master");
                 return arAnswer.ToArray();
