@@ -189,6 +189,18 @@ namespace TACMonitor.Tests
         }
 
         /// <summary>
+        /// Puts the Modloader stand-in on PATH, logging to a new file of that name; returns it.
+        /// </summary>
+        public static string UseModloaderStandIn(string sName)
+        {
+            string sLog = Path.Combine(Board.Dir, sName);
+            File.Delete(sLog);
+            Environment.SetEnvironmentVariable("MODLOADER_LOG", sLog);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoDir, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            return sLog;
+        }
+
+        /// <summary>
         /// Runs an action once, from the message loop, a little later.
         /// </summary>
         public static void Later(Action action)

@@ -207,10 +207,7 @@ namespace TACMonitor.Tests
         [Fact]
         public void BootloadRunsModloaderWithThePortAndFiles()
         {
-            string sLog = Path.Combine(Board.Dir, "bootload.log");
-            File.Delete(sLog);
-            Environment.SetEnvironmentVariable("MODLOADER_LOG", sLog);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Monitor.RepoDir, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            string sLog = Monitor.UseModloaderStandIn("bootload.log");
             DataTAC dataTAC = Simulated<DataTAC>("", 40003, 0);
             dataTAC.m_zalleTo.FILE_APP_NAME = "iprog-28tac6.s19";
             dataTAC.Bootload();

@@ -226,10 +226,7 @@ namespace TACMonitor.Tests
         [Fact]
         public void UpgradeShowsTheBoardAndRunsModloaderOnlyForASupportedVersion()
         {
-            string sModloaderLog = Path.Combine(Board.Dir, "modloader.log");
-            File.Delete(sModloaderLog);
-            Environment.SetEnvironmentVariable("MODLOADER_LOG", sModloaderLog);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Monitor.RepoDir, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            string sModloaderLog = Monitor.UseModloaderStandIn("modloader.log");
             using (Board board = new Board())
             using (Monitor monitor = StartPolling(board))
             {
