@@ -82,7 +82,6 @@ namespace ModbusLib
         ushort m_nTransaction = 0;
         SerialPort m_serialPort = null;
         UdpClient m_udpDiscover = null;
-        Thread m_threadDiscover = null;
 
         public static Modbus CreateModbus(ModbusType modbusType)
         {
@@ -668,9 +667,9 @@ namespace ModbusLib
             UdpClient udpClient = new UdpClient(0);
             udpClient.EnableBroadcast = true;
             m_udpDiscover = udpClient;
-            m_threadDiscover = new Thread(() => RunDiscover(udpClient, endPoint));
-            m_threadDiscover.IsBackground = true;
-            m_threadDiscover.Start();
+            Thread threadDiscover = new Thread(() => RunDiscover(udpClient, endPoint));
+            threadDiscover.IsBackground = true;
+            threadDiscover.Start();
         }
 
         void RunDiscover(UdpClient udpClient, IPEndPoint endPoint)
