@@ -6,7 +6,7 @@
 // mono BoardStandIn.exe [--tcp PORT] [--rtu DEVICE [--master]] [--address ID] [--discover]
 //                       [--identity FILE]
 // Standard input takes commands: "set REGISTER VALUE", "get REGISTER", "mute 1|0" (stop or go on
-// answering), "quit". Every register written by the PC is printed as "write REGISTER VALUE".
+// answering, echoed once set), "quit". Every register written by the PC is printed as "write REGISTER VALUE".
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -78,7 +78,10 @@ namespace BoardStandIn
                 else if (arWords.Length == 2 && arWords[0] == "get")
                     Console.WriteLine("value {0} {1}", arWords[1], (short)GetRegister(Convert.ToInt32(arWords[1])));
                 else if (arWords.Length == 2 && arWords[0] == "mute")
+                {
                     s_bMute = arWords[1] == "1";
+                    Console.WriteLine("mute {0}", arWords[1]);
+                }
             }
             Environment.Exit(0);
         }

@@ -94,6 +94,7 @@ namespace TACMonitor.Tests
             {
                 Assert.True(Board.Until(() => host.Data.HasValidGeneralDataFromBoardAsynchronous(), 15, host.Tick));
                 board.Send("mute 1");
+                Assert.True(board.WaitFor("mute 1"));
                 host.Data.SetCoolSP(26);
                 Queue<ushort> qFailed = new Queue<ushort>();
                 int nChecks = 0;
@@ -138,6 +139,7 @@ namespace TACMonitor.Tests
 
                 // No answer: a timeout, a bad frame for Form1
                 board.Send("mute 1");
+                Assert.True(board.WaitFor("mute 1"));
                 modbus.ReadReg(1, 40010, 1);
                 Assert.True(Board.Until(() => arExchanges.Any(e => e.ErrorCode == -1)));
                 modbus.EndCom();
