@@ -340,15 +340,18 @@ namespace BoardStandIn
 
     /// <summary>
     /// One end of a socat pseudo-terminal pair (made raw by socat), read by its own thread.
+    /// It is opened twice, one stream to read and one to write: one FileStream is not safe for both at once.
     /// </summary>
     class PtyLine
     {
         FileStream m_stream;
+        FileStream m_writer;
         BlockingCollection<byte> m_queue = new BlockingCollection<byte>();
 
         public PtyLine(string sDevice)
         {
-            m_stream = new FileStream(sDevice, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            m_stream = new FileStream(sDevice, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            m_writer = new FileStream(sDevice, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             Thread thread = new Thread(() =>
             {
                 byte[] arBuffer = new byte[256];
@@ -387,8 +390,8 @@ namespace BoardStandIn
 
         public void Write(byte[] arBytes)
         {
-            m_stream.Write(arBytes, 0, arBytes.Length);
-            m_stream.Flush();
+            m_writer.Write(arBytes, 0, arBytes.Length);
+            m_writer.Flush();
         }
     }
 }
