@@ -358,6 +358,7 @@ namespace DataTACLib
             proc.StartInfo = startInfo;
             proc.Start();
             proc.WaitForExit();
+            proc.Close();
         }
 
         /// <summary>
@@ -549,7 +550,8 @@ namespace DataTACLib
         {
             bool bAllRegRead = true;
 
-            // Skipped once m_nCIDFromBoard is no longer negative; only Reset sets it back to -1.
+            // Skipped once m_nCIDFromBoard is no longer negative. Reset sets it back to -1, and so
+            // does a call that finds the versions or the serial number still missing.
             if (m_nCIDFromBoard < 0)
             {
                 short nReg = 0;
@@ -635,6 +637,10 @@ namespace DataTACLib
                 nCID = -2;
                 bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49157, ref nCID, !MODBUS_MASTER, false);
                 m_zalleTo.SN4 = nCID;
+
+                // Read again on the next call until every register is there
+                if (!bAllRegRead || m_zalleTo.VER_MAJ < 0 || m_zalleTo.VER_MIN < 0 || m_zalleTo.VER_REV < 0 || m_zalleTo.VER_BUILD < 0)
+                    m_nCIDFromBoard = -1;
             }
 
             return m_nCIDFromBoard > 0 &&
@@ -1119,6 +1125,8 @@ namespace DataTACLib
                     nReg = 44000;
                     nLen = 2;
                     bRead = m_bReadGroupGE || CheckGroupToRead(nReg, nLen);
+                    if (bRead)
+                        m_bReadGroupGE = false;
                     break;
                 case 2:
                     nReg = 40020;
@@ -1740,8 +1748,13 @@ namespace DataTACLib
                     {
                         m_mapRegisterToTimeWrite[nReg] = DateTime.Now;
                         // The value is taken from a copy made before the loop, because the resend
-                        // path changes the live maps.
-                        WriteValueToControlBoard(mapRegisterToValueWrite[nReg], nReg, Is32bitsRegister(nReg), true);
+                        // path changes the live maps. The queue holds 32-bit values as two words,
+                        // so the high word, in flight or last confirmed, is joined to the low one.
+                        int nValue = mapRegisterToValueWrite[nReg];
+                        int nValueHigh = 0;
+                        if (Is32bitsRegister(nReg) && (mapRegisterToValueWrite.TryGetValue((ushort)(nReg + 1), out nValueHigh) || m_mapRegisterToValueWriteLast.TryGetValue((ushort)(nReg + 1), out nValueHigh)))
+                            nValue = (nValue & 0xffff) | (nValueHigh << 16);
+                        WriteValueToControlBoard(nValue, nReg, Is32bitsRegister(nReg), true);
                     }
                 }
             }
@@ -3528,15 +3541,15 @@ namespace DataTACLib
         /// </summary>
         public bool SaveRegisters(string sFile)
         {
+            //Write a line of text
+            StreamWriter sw = null;
             try
             {
-                //Write a line of text
-                StreamWriter sw = null;
                 if (File.Exists(sFile))
                     sw = new StreamWriter(sFile, false);
                 else
                 {
-                    Directory.CreateDirectory(m_sDirApp);
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sFile)));
                     sw = File.CreateText(sFile);
                 }
 
@@ -3599,6 +3612,8 @@ namespace DataTACLib
             {
                 Console.WriteLine("The file could not be written:");
                 Console.WriteLine(e.Message);
+                if (sw != null)
+                    sw.Close();
                 return false;
             }
 
@@ -3637,11 +3652,11 @@ namespace DataTACLib
                 ushort nReg = 43003;
                 short nValue = -2;
 
-                if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), nReg, ref nValue, !MODBUS_MASTER, false))
+                if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), nReg, ref nValue, !MODBUS_MASTER, false) || nValue == 0)
                     nValue = 500;
 
                 // Pa setpoints scale by 100 / register 43003, with 500 used while 43003 is
-                // missing. Example: factor 0.2, so 500 Pa is 100 raw.
+                // missing or 0. Example: factor 0.2, so 500 Pa is 100 raw.
                 nFactor = 100.0 / nValue;
             }
             else if (valueType == DataTAC.VALUE_TYPE.DAY_FROM_HOURS)
@@ -3909,14 +3924,14 @@ namespace DataTACLib
             }
 
             // Convert values to be suitable with expression for equations (Air Flow m3/h or Setpoint m3/h, temperaturemperatures...)
-            for (short nIndex = 0; dUnitFactor != 1 && nIndex < sExpression.Length; nIndex++)
+            for (short nIndex = 0; dUnitFactor != 1 && nIndex <= sExpression.Length; nIndex++)
             {
                 // Literals are turned into raw board units so that they compare with raw register
                 // values. With TEMPERATURE (factor 10), "(#40155>20)" becomes "(#40155>200)".
                 // Digits after '#' are a register or ID and are never scaled. A digit run is
-                // converted only once the next non-digit character is reached. In boolean mode
-                // literals keep their face value.
-                cBase = sExpression[nIndex];
+                // converted once the next non-digit character, or the end of the expression, is
+                // reached. In boolean mode literals keep their face value.
+                cBase = nIndex < sExpression.Length ? sExpression[nIndex] : ' ';
 
                 if (cBase == '#')
                     bExpInternalValue = true;
@@ -4050,7 +4065,7 @@ namespace DataTACLib
                                     dLeftOperand = ComputeOperand(sExpression, nIndexStart, ref nIndexLeftStart, true, bBoolean, dUnitFactor, valueType);
                                     dRightOperand = ComputeOperand(sExpression, nIndexStart, ref nIndexRightStart, false, bBoolean, dUnitFactor, valueType);
 
-                                    if (dLeftOperand != DataTAC.EXP_ERROR_CODE && dRightOperand != DataTAC.EXP_ERROR_CODE && dRightOperand != 0)
+                                    if (dLeftOperand != DataTAC.EXP_ERROR_CODE && dRightOperand != DataTAC.EXP_ERROR_CODE)
                                         dResultExpression = (uint)dLeftOperand & (uint)dRightOperand;
                                     else
                                         return DataTAC.EXP_ERROR_CODE;
@@ -4064,7 +4079,7 @@ namespace DataTACLib
                                         dLeftOperand = ComputeOperand(sExpression, nIndexStart, ref nIndexLeftStart, true, bBoolean, dUnitFactor, valueType);
                                         dRightOperand = ComputeOperand(sExpression, nIndexStart, ref nIndexRightStart, false, bBoolean, dUnitFactor, valueType);
 
-                                        if (dLeftOperand != DataTAC.EXP_ERROR_CODE && dRightOperand != DataTAC.EXP_ERROR_CODE && dRightOperand != 0)
+                                        if (dLeftOperand != DataTAC.EXP_ERROR_CODE && dRightOperand != DataTAC.EXP_ERROR_CODE)
                                             dResultExpression = (uint)dLeftOperand | (uint)dRightOperand;
                                         else
                                             return DataTAC.EXP_ERROR_CODE;

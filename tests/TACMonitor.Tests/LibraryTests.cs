@@ -166,6 +166,7 @@ namespace TACMonitor.Tests
             Assert.Equal(1, dataTAC.ComputeExpression("", true));
             // Literals are scaled like the value type: 20 °C is 200 raw
             Assert.Equal(415, dataTAC.ComputeExpression("(#40155+20)", false, 0, DataTAC.VALUE_TYPE.TEMPERATURE));
+            Assert.Equal(415, dataTAC.ComputeExpression("#40155+20", false, 0, DataTAC.VALUE_TYPE.TEMPERATURE));
 
             dataTAC.SetInternalValue("MODE", "3");
             dataTAC.SetInternalValue("DOUBLE", "#MODE*2");

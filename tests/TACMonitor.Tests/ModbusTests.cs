@@ -107,6 +107,48 @@ namespace TACMonitor.Tests
             }
         }
 
+        [Fact]
+        public void A32BitWriteResentAfterATimeoutKeepsItsHighWord()
+        {
+            using (Board board = new Board())
+            using (Host host = new Host("TCP/IP", board.Port.ToString(), true))
+            {
+                board.Send("mute 1");
+                Assert.True(board.WaitFor("mute 1"));
+                host.Data.SetRecTypeCB(0x12345);
+                Assert.True(Board.Until(() => host.Count(e => e.ErrorCode == -1) >= 2));
+                board.Send("mute 0");
+                Assert.True(board.WaitFor("mute 0"));
+                Thread.Sleep(2100);
+                Queue<ushort> qFailed = new Queue<ushort>();
+                host.Data.CheckWriteModbusTimeout(ref qFailed);
+                Assert.True(board.WaitFor("write 40600 9029"));
+                Assert.True(board.WaitFor("write 40601 1"));
+            }
+        }
+
+        [Fact]
+        public void GeneralDataIsReadAgainWhenTheLinkEndedWithAWriteWaiting()
+        {
+            using (Board board = new Board())
+            using (Host host = new Host("TCP/IP", board.Port.ToString(), true))
+            {
+                // The identity block is in, the serial number not yet
+                Assert.False(host.Data.HasValidGeneralDataFromBoardAsynchronous());
+                short nValue = 0;
+                Assert.True(Board.Until(() => host.Data.m_modbus.GetRegisterValueReceived(1, 40009, ref nValue, false, false)));
+                host.Data.EndCom();
+                host.Data.UserAuto(1);
+                host.Data.UserSpeed(3);
+                Assert.True(host.Data.WritingRegister());
+                Assert.False(host.Data.HasValidGeneralDataFromBoardAsynchronous());
+
+                Assert.True(host.Data.StartComCB(true));
+                Assert.True(Board.Until(() => host.Data.HasValidGeneralDataFromBoardAsynchronous(), 15, host.Tick));
+                Assert.Equal("20190001", host.Data.m_zalleTo.GetSerialNumberFromRegisters());
+            }
+        }
+
         static Modbus OpenTcp(Board board, List<string> arLog, List<ComExceptionEventArgs> arExchanges)
         {
             Modbus modbus = Modbus.CreateModbus(Modbus.ModbusType.TCP_IP);
