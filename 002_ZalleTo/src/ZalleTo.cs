@@ -209,7 +209,8 @@ namespace ZalleTo
             string line;
             string VH = "";
             string sHeader = file.ReadLine();
-            string[] arSplit = sHeader.Split('\t');
+            // An empty file has no header and so no columns
+            string[] arSplit = (sHeader ?? "").Split('\t');
             short nSnColNum = -1;
             short nHwColNum = -1;
 
