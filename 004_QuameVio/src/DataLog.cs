@@ -84,20 +84,22 @@ namespace QuameVio
         /// </summary>
         public static string SaveData(DataTAC dataTAC, string sFile, string sVersionApp)
         {
+            StreamWriter strmWriter = null;
             try
             {
-                StreamWriter strmWriter = File.CreateText(sFile);
+                strmWriter = File.CreateText(sFile);
 
                 // Ecrire la liste de registre des données de log
                 foreach (DataLog datalog in m_listDataLog)
                 {
                     // Registers up to 4 are not read from the board. They take the matching part
                     // of the application version instead: with "2.5.1", register 2 is written as
-                    // "2;5", and register 4, having no fourth part, as "4;0".
+                    // "2;5", and register 4, having no fourth part, as "4;0" (register 0, an entry
+                    // without Num, as "0;0").
                     if (datalog.REGISTER <= 4)
                     {
                         string[] arrayVersionApp = sVersionApp.Split('.');
-                        strmWriter.WriteLine("{0};{1}", datalog.REGISTER, datalog.REGISTER - 1 < arrayVersionApp.Length ? arrayVersionApp[datalog.REGISTER - 1] : "0");
+                        strmWriter.WriteLine("{0};{1}", datalog.REGISTER, datalog.REGISTER > 0 && datalog.REGISTER - 1 < arrayVersionApp.Length ? arrayVersionApp[datalog.REGISTER - 1] : "0");
                     }
                     else
                     {
@@ -113,6 +115,8 @@ namespace QuameVio
             }
             catch (Exception ex)
             {
+                if (strmWriter != null)
+                    strmWriter.Close();
                 return ex.Message;
             }
             return "";

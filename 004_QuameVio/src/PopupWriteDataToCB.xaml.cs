@@ -183,9 +183,10 @@ namespace QuameVio
 
 
                 #region Open file and get data to write
+                StreamReader readerStream = null;
                 try
                 {
-                    StreamReader readerStream = File.OpenText(m_sFileSaved);
+                    readerStream = File.OpenText(m_sFileSaved);
 
                     char[] charSeparator = new char[] { '\t' };
                     char[] charSepPeriod = new char[] { ' ' };
@@ -285,12 +286,15 @@ namespace QuameVio
                         }
                         catch (FormatException ex)
                         {
+                            // A line that cannot be read is left out, so nothing is written for it
                             MessageBox.Show("The file could not be read: " + ex.Message);
+                            continue;
                         }
                         if (!m_mapDataReadPrev.ContainsKey(nReg))
                             m_mapDataReadPrev.Add(nReg, nData);
 
                     }
+                    readerStream.Close();
                     #endregion
                     #region Compute total time for writing registers process
                     // Only entries present in the file, marked Write and whose condition evaluates
@@ -318,6 +322,8 @@ namespace QuameVio
                 }
                 catch (Exception ex)
                 {
+                    if (readerStream != null)
+                        readerStream.Close();
                     Console.WriteLine("The file could not be read:");
                     Console.WriteLine(ex.Message);
                     MessageBox.Show(ex.Message, "The file could not be read!");
