@@ -290,11 +290,14 @@ namespace IxteTix
                 {
                     try
                     {
-                        // Parts above 65535 throw OverflowException, which this catch does not
-                        // handle.
+                        // A part that is not a number, or is above 65535, makes the address wrong
                         ar16Values[i] = Convert.ToUInt16(sValueSplited[i]);
                     }
                     catch (System.FormatException)
+                    {
+                        bCorrectSplit = false;
+                    }
+                    catch (System.OverflowException)
                     {
                         bCorrectSplit = false;
                     }
@@ -305,7 +308,9 @@ namespace IxteTix
                     if (!m_mapModified.ContainsKey((UInt16)(REGISTER + i)))
                         m_mapModified.Add((UInt16)(REGISTER + i), 0);
                 }
-                m_nModified = (short)( m_dataTAC.IsInternalValue(m_sNameTextID) ? 5 : 1 ); 
+                // A wrong address writes nothing and leaves the modified state as it was
+                if (bCorrectSplit)
+                    m_nModified = (short)( m_dataTAC.IsInternalValue(m_sNameTextID) ? 5 : 1 ); 
             }
             else if (TYPE == PARAMETER_TYPE.TEXT && REGISTER <= 0 && m_dataTAC.IsInternalValue(m_sNameTextID))
                 m_dataTAC.SetInternalValue(m_sNameTextID, String.Format("{0}", m_sValueText ), false);
@@ -316,9 +321,9 @@ namespace IxteTix
                 // off.
                 for (short i = 0; i < m_sValueText.Length && i < 2 * m_nLength; i += 2)
                 {
-                    // The first character is cast to byte, so only its low 8 bits are kept.
+                    // Each character is cast to byte, so only its low 8 bits are kept.
                     int nCharValue1 = (byte)m_sValueText[i] << 8;
-                    int nCharValue2 = i + 1 < m_sValueText.Length ? m_sValueText[i + 1] : 0;
+                    int nCharValue2 = i + 1 < m_sValueText.Length ? (byte)m_sValueText[i + 1] : 0;
                     int nCharValue = nCharValue1 + nCharValue2;
                     m_dataTAC.WriteValueToCB(nCharValue, (UInt16)(REGISTER + i / 2), false);
                     if (!m_mapModified.ContainsKey((UInt16)(REGISTER + i / 2)) )
@@ -366,7 +371,11 @@ namespace IxteTix
                         sEditingValue = string.Format("{0}{1}{2}", sSplitDecimalSeparator[0], cDecimalSeparator, sSplitDecimalSeparator[1]);
                 }
                 else if (ValueType == DataTAC.VALUE_TYPE.DIGITS || ValueType == DataTAC.VALUE_TYPE.SIGNED_DIGITS || ValueType == DataTAC.VALUE_TYPE.PROCENT)
+                {
                     nMaxLenght = 3;
+                    if (ValueType == DataTAC.VALUE_TYPE.SIGNED_DIGITS)
+                        sNoExpectedCharPatern = "[^0-9-]";
+                }
             }
             else if (m_type == PARAMETER_TYPE.IP)
             {
@@ -386,10 +395,10 @@ namespace IxteTix
             char cDecimalSeparator = m_type == PARAMETER_TYPE.VALUE ? Convert.ToChar(Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator) : '.';
             if (TYPE != PARAMETER_TYPE.TEXT)
             {
-                // A leading or trailing separator is removed before parsing, e.g. ".5" becomes
-                // "5", not 0.5.
+                // A leading separator gets a 0 before it, e.g. ".5" becomes "0.5" (an IP address
+                // loses it), and a trailing one is removed before parsing.
                 if (sEditedValue.Length > 0 && sEditedValue[0] == cDecimalSeparator)
-                    sEditedValue = sEditedValue.Substring(1);
+                    sEditedValue = TYPE == PARAMETER_TYPE.IP ? sEditedValue.Substring(1) : "0" + sEditedValue;
                 if (sEditedValue.Length > 0 && sEditedValue[sEditedValue.Length - 1] == cDecimalSeparator)
                     sEditedValue = sEditedValue.Substring(0, sEditedValue.Length - 1);
             }
@@ -653,7 +662,7 @@ namespace IxteTix
                 }
                 catch (ArgumentNullException) { sTranslatedText = sTranslatedText ?? ""; }
                 catch (InvalidOperationException) { sTranslatedText = sTranslatedText ?? ""; }
-                catch (System.Resources.MissingManifestResourceException) { sTranslatedText += sTextID;  }
+                catch (System.Resources.MissingManifestResourceException) { sTranslatedText += sSubTextID;  }
                 catch (System.Resources.MissingSatelliteAssemblyException) { sTranslatedText = sTranslatedText ?? ""; }
 
                 if (sTranslatedText == null || sTranslatedText == "")

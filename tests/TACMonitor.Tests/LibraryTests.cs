@@ -282,6 +282,18 @@ namespace TACMonitor.Tests
             address.UpdateEditedValue("127.0.0.9");
             address.UpdateValueFromEditing();
             Assert.Equal("127.0.0.9", address.GetValue());
+            // A part above 65535: nothing is written
+            address.UpdateEditedValue("127.0.0.70000");
+            address.UpdateValueFromEditing();
+            Assert.Equal("127.0.0.9", address.GetValue());
+
+            // Typed from the decimal separator: a half; a signed setting keeps its minus sign
+            dataFunction fraction = Setting(dataFunction.PARAMETER_TYPE.VALUE, 40430);
+            fraction.SCALE_FACTOR_SET = "0.1";
+            fraction.UpdateEditedValue(System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator + "5");
+            Assert.Equal(5, fraction.EDITING_VALUE);
+            fraction.ValueType = DataTAC.VALUE_TYPE.SIGNED_DIGITS;
+            Assert.Equal("-12", fraction.CorrectEditingValue("-12"));
 
             dataFunction name = Setting(dataFunction.PARAMETER_TYPE.TEXT, 40710);
             name.LENGTH = 2;
