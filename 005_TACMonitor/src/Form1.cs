@@ -171,10 +171,9 @@ namespace TACMonitor
             }
 
 
+            System.IO.StreamWriter sw = null;
             try
             {
-                System.IO.StreamWriter sw = null;
-
                 if (System.IO.File.Exists(sPath))
                 {
                     sw = new System.IO.StreamWriter(sPath, true);
@@ -196,9 +195,10 @@ namespace TACMonitor
                         {
                             this.UpdateRegValue(listView, item);
                             // One line per logged register: register, description, value and a
-                            // day-first timestamp with no zero padding. Each field reads the clock
-                            // separately.
-                            sw.WriteLine("{0}\t{1}\t{2}\t{3}/{4}/{5} {6}:{7}:{8}", item.SubItems[0].Text, item.SubItems[1].Text, item.SubItems[2].Text, System.DateTime.Now.Day, System.DateTime.Now.Month, System.DateTime.Now.Year, System.DateTime.Now.Hour, System.DateTime.Now.Minute, System.DateTime.Now.Second);
+                            // day-first timestamp with no zero padding, all fields read from one
+                            // instant.
+                            System.DateTime dateNow = System.DateTime.Now;
+                            sw.WriteLine("{0}\t{1}\t{2}\t{3}/{4}/{5} {6}:{7}:{8}", item.SubItems[0].Text, item.SubItems[1].Text, item.SubItems[2].Text, dateNow.Day, dateNow.Month, dateNow.Year, dateNow.Hour, dateNow.Minute, dateNow.Second);
                         }
                     }
                 }
@@ -208,6 +208,10 @@ namespace TACMonitor
             {
                 Console.WriteLine("The file could not be written:");
                 Console.WriteLine(e.Message);
+                if (sw != null)
+                {
+                    sw.Close();
+                }
             }
         }
 
@@ -325,10 +329,14 @@ namespace TACMonitor
             this.timer_Polling.Enabled = false;
             try
             {
-                // The comm thread adds to this list, so it is copied and cleared before
-                // processing. Events added during ReadDoneEvent wait for the next tick.
-                List<Dictionary<int, int>> arEventReadDone = new List<Dictionary<int, int>>(this.m_arEventReadDone);
-                this.m_arEventReadDone.Clear();
+                // The comm thread adds to this list, so it is copied and cleared under its lock
+                // before processing. Events added during ReadDoneEvent wait for the next tick.
+                List<Dictionary<int, int>> arEventReadDone;
+                lock (this.m_arEventReadDone)
+                {
+                    arEventReadDone = new List<Dictionary<int, int>>(this.m_arEventReadDone);
+                    this.m_arEventReadDone.Clear();
+                }
                 foreach (Dictionary<int, int> mapRegVal in arEventReadDone)
                 {
                     m_dataTAC.ReadDoneEvent(mapRegVal);
@@ -342,8 +350,12 @@ namespace TACMonitor
 
             try
             {
-                List<ComWriteDoneEventArgs> arEventWriteDone = new List<ComWriteDoneEventArgs>(this.m_arEventWriteDone);
-                this.m_arEventWriteDone.Clear();
+                List<ComWriteDoneEventArgs> arEventWriteDone;
+                lock (this.m_arEventWriteDone)
+                {
+                    arEventWriteDone = new List<ComWriteDoneEventArgs>(this.m_arEventWriteDone);
+                    this.m_arEventWriteDone.Clear();
+                }
                 if (arEventWriteDone.Count > 0)
                 {
                     foreach (ComWriteDoneEventArgs e2 in arEventWriteDone)
@@ -580,9 +592,10 @@ namespace TACMonitor
             {
                 if (saveFileDialog.FileName != "")
                 {
+                    System.IO.StreamWriter sw = null;
                     try
                     {
-                        System.IO.StreamWriter sw = System.IO.File.CreateText(saveFileDialog.FileName);
+                        sw = System.IO.File.CreateText(saveFileDialog.FileName);
                         string sVersion = string.Format("{0}.{1}.{2}.{3}", m_dataTAC.GetVerMaj(), m_dataTAC.GetVerMin(), m_dataTAC.GetVerRev(), m_dataTAC.GetVerBuild());
                         string sSerialNumber = FormUpgrade.GetSerialNumberFromRegisters((ushort)m_dataTAC.GetSN1(), (ushort)m_dataTAC.GetSN2(), (ushort)m_dataTAC.GetSN3(), (ushort)m_dataTAC.GetSN4());
                         // FilterIndex 1 writes tab-separated text; 2 writes semicolon-separated
@@ -624,6 +637,11 @@ namespace TACMonitor
                     {
                         Console.WriteLine("The file could not be written:");
                         Console.WriteLine(ex.Message);
+                        if (sw != null)
+                        {
+                            sw.Close();
+                        }
+                        MessageBox.Show(ex.Message, "The file could not be written");
                     }
                 }
             }
@@ -648,7 +666,10 @@ namespace TACMonitor
             // together so their indexes stay aligned.
             while (this.tabControl.TabPages.Count > 1)
             {
+                // The page is released with its list
+                TabPage tabPage = this.tabControl.TabPages[this.tabControl.TabPages.Count - 1];
                 this.tabControl.TabPages.RemoveAt(this.tabControl.TabPages.Count - 1);
+                tabPage.Dispose();
             }
             this.m_arListReg.Clear();
             this.m_bWriteAfterLoad = false;
@@ -812,7 +833,8 @@ namespace TACMonitor
                     for (short nIndex = 0; list != null && nIndex < nodeConfig.ChildNodes.Count; nIndex++)
                     {
                         XmlNode nodeItem = nodeConfig.ChildNodes.Item(nIndex);
-                        if (nodeItem == null || nodeItem.Attributes.Count == 0)
+                        // Comments have no attributes at all
+                        if (nodeItem == null || nodeItem.Attributes == null || nodeItem.Attributes.Count == 0)
                         {
                             continue;
                         }
@@ -875,11 +897,9 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                // Insert(n) needs n to be at most the list's current length, so
-                                // bit labels must come in the order bit0, bit1, bit2 with no gaps.
-                                // For example, bit0 followed by bit2 throws
-                                // ArgumentOutOfRangeException and LoadDoc fails.
-                                arKeyValueBits.Insert(0, nodeItem.Attributes[nIndexAttribute].Value);
+                                // Label n goes to index n whatever the order; bits without a
+                                // label get an empty one.
+                                SetBitLabel(arKeyValueBits, 0, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit1")
                             {
@@ -888,7 +908,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(1, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 1, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit2")
                             {
@@ -897,7 +917,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(2, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 2, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit3")
                             {
@@ -906,7 +926,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(3, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 3, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit4")
                             {
@@ -915,7 +935,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(4, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 4, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit5")
                             {
@@ -924,7 +944,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(5, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 5, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit6")
                             {
@@ -933,7 +953,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(6, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 6, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit7")
                             {
@@ -942,7 +962,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(7, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 7, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit8")
                             {
@@ -951,7 +971,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(8, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 8, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit9")
                             {
@@ -960,7 +980,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(9, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 9, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit10")
                             {
@@ -969,7 +989,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(10, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 10, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit11")
                             {
@@ -978,7 +998,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(11, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 11, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit12")
                             {
@@ -987,7 +1007,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(12, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 12, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit13")
                             {
@@ -996,7 +1016,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(13, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 13, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit14")
                             {
@@ -1005,7 +1025,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(14, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 14, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit15")
                             {
@@ -1014,7 +1034,7 @@ namespace TACMonitor
                                     arKeyValueBits = new ArrayList();
                                     tag = arKeyValueBits;
                                 }
-                                arKeyValueBits.Insert(15, nodeItem.Attributes[nIndexAttribute].Value);
+                                SetBitLabel(arKeyValueBits, 15, nodeItem.Attributes[nIndexAttribute].Value);
                             }
                         }
                         // Create item
@@ -1035,6 +1055,19 @@ namespace TACMonitor
             QuameVio.DataLog.LoadDataLogFromDoc(m_docConfig);
 
             return (true);
+        }
+
+        /// <summary>
+        /// Puts the label of bit nBit at index nBit of the list, filling the bits before it with
+        /// empty labels.
+        /// </summary>
+        private static void SetBitLabel(ArrayList arKeyValueBits, int nBit, string sLabel)
+        {
+            while (arKeyValueBits.Count <= nBit)
+            {
+                arKeyValueBits.Add("");
+            }
+            arKeyValueBits[nBit] = sLabel;
         }
 
         private bool SaveDoc(string sFile)
@@ -1169,7 +1202,10 @@ namespace TACMonitor
         private void modbus_ComWriteDoneEvent(object sender, ComWriteDoneEventArgs e)
         {
             // This runs on the comm thread. The queued event is handled in timer_Polling_Tick.
-            this.m_arEventWriteDone.Add(e);
+            lock (this.m_arEventWriteDone)
+            {
+                this.m_arEventWriteDone.Add(e);
+            }
         }
 
         /// <summary>
@@ -1177,7 +1213,10 @@ namespace TACMonitor
         /// </summary>
         private void modbus_ComDataRxEvent(object sender, ComDataRxEventArgs e)
         {
-            this.m_arEventReadDone.Add(e.mapRegValRec);
+            lock (this.m_arEventReadDone)
+            {
+                this.m_arEventReadDone.Add(e.mapRegValRec);
+            }
         }
 
         private void buttonDiscover_Click(object sender, EventArgs e)
@@ -1356,9 +1395,12 @@ namespace TACMonitor
         private void upgradeToolStripMenuItem_Click(object sender, EventArgs e)
         {
             FormUpgrade popup = new FormUpgrade(comboBox_Port.Text, comboBox_Speed.Text, Convert.ToInt16(this.textBox_Address.Text), m_dataTAC.GetControlBoardCID(), m_dataTAC.GetVerMaj(), m_dataTAC.GetVerMin(), m_dataTAC.GetVerRev(), m_dataTAC.GetVerBuild(), (ushort)m_dataTAC.GetSN1(), (ushort)m_dataTAC.GetSN2(), (ushort)m_dataTAC.GetSN3(), (ushort)m_dataTAC.GetSN4());
-            // Polling() toggles the state. If polling is running this calls EndCom before the
-            // dialog opens; if stopped it starts polling.
-            Polling();
+            // Polling() toggles the state, so it is called only while polling runs: EndCom then
+            // comes before the dialog opens.
+            if (m_bContinue)
+            {
+                Polling();
+            }
             popup.ShowDialog();
         }
 
@@ -1390,10 +1432,11 @@ namespace TACMonitor
                 {
                     break;
                 }
+                // A new port counts as a change only when no old port has its name
                 foreach (string sPortOld in this.m_ports)
                 {
                     bChange = (sPortOld != sPortNew);
-                    if (bChange)
+                    if (!bChange)
                     {
                         break;
                     }
@@ -1403,6 +1446,8 @@ namespace TACMonitor
                     break;
                 }
             }
+            // A port that went away is a change too
+            bChange |= this.m_ports != null && ports.Length != this.m_ports.Length;
             this.m_ports = ports;
             if (bChange == false)
             {

@@ -118,7 +118,15 @@ namespace TACMonitor
                         Thread.Sleep(100);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    // A folder still there (a file of an earlier run locked) cannot take the zip
+                    if (Directory.Exists(m_sUnzippedFolder))
+                    {
+                        MessageBox.Show(ex.Message);
+                        return;
+                    }
+                }
                 ZipFile.ExtractToDirectory(dlg.FileName, m_sUnzippedFolder);
                 buttonUpgrade.Enabled = false;
                 timerCheckUnzippedFiles.Enabled = true;
@@ -147,6 +155,9 @@ namespace TACMonitor
                         textBoxVH.Text = "--.--";
                     else
                         textBoxVH.Text = m_sVH;
+                    // The highest version follows the new hardware version
+                    m_sVSmax = LookForVSmax(string.Format("{0}\\VHmin_{1}.txt", m_sDirApp, m_nCID), m_sVH);
+                    textBoxVSmax.Text = m_sVSmax == "9.9.9.9999" ? "" : string.Format("Attention, the board can be updated to max v{0}", m_sVSmax);
                 }
             }
 
@@ -192,6 +203,12 @@ namespace TACMonitor
                 timerCheckUnzippedFiles.Enabled = false;
                 buttonUpgrade.Enabled = true;
             }
+            // A zip with none of these files gives nothing more to wait for
+            if (list.Length == 0)
+            {
+                timerCheckUnzippedFiles.Enabled = false;
+                buttonUpgrade.Enabled = true;
+            }
 
             // Security
             if ((m_nCID != 26006) && GetNumVS(m_sVSmax) < GetNumVS(sVS)) // security, as the new version is not yet supported by hardware!
@@ -223,7 +240,12 @@ namespace TACMonitor
                         startInfo.Arguments = string.Format(" serial {0} {1} {2} -p {3}", m_sComPort, m_sBaudrate, m_nModbusAddress, sApp);
                     process.StartInfo = startInfo;
                     process.Start();
-                    process.WaitForExit();
+                    // The window keeps painting while Modloader runs
+                    buttonUpgrade.Enabled = false;
+                    while (!process.WaitForExit(100))
+                    {
+                        Application.DoEvents();
+                    }
                     this.Close();
                 }
             }
@@ -232,6 +254,9 @@ namespace TACMonitor
 
         string LookForVH(string sFileSN, string sSN)
         {
+            // Not copied yet: the hardware version is unknown
+            if (!File.Exists(sFileSN))
+                return "999.999";
             StreamReader sr = new StreamReader(sFileSN);
             string sLine = "";
             string sVH = "";
@@ -268,6 +293,9 @@ namespace TACMonitor
 
         string LookForVSmax(string sFileVHmin, string sVH)
         {
+            // Not copied yet: no limit is known
+            if (!File.Exists(sFileVHmin))
+                return "9.9.9.9999";
             StreamReader sr = new StreamReader(sFileVHmin);
             string sLine = "";
             string sVSmax = "9.9.9.9999";

@@ -44,13 +44,22 @@ namespace TACMonitor.Tests
         [Fact]
         public void StartShowsTheConfigTabAndOneTabPerEnabledVisuList()
         {
-            using (Monitor monitor = new Monitor())
+            // A comment in a list; bit labels with a gap and out of order
+            using (Monitor monitor = new Monitor(c =>
+            {
+                XmlElement itemAlarms = (XmlElement)c.OwnerDocument.SelectSingleNode("//Item[@Num='40300']");
+                itemAlarms.RemoveAttribute("bit0");
+                itemAlarms.RemoveAttribute("bit1");
+                itemAlarms.SetAttribute("bit0", "Pressure alarm");
+                itemAlarms.ParentNode.InsertBefore(c.OwnerDocument.CreateComment(" alarms "), itemAlarms);
+            }))
             {
                 TabControl tabControl = monitor.Get<TabControl>("tabControl");
                 Assert.Equal(new[] { "Config", "General", "Temperatures", "Settings", "Inputs" }, tabControl.TabPages.Cast<TabPage>().Select(p => p.Text));
                 Assert.Equal(new[] { "Register", "Desc", "Value" }, monitor.List("Settings").Columns.Cast<ColumnHeader>().Select(c => c.Text));
                 Assert.Equal(new[] { "40202", "40203", "40425", "40540" }, monitor.List("Settings").Items.Cast<ListViewItem>().Select(i => i.Text));
                 Assert.Equal("127.0.0.1", monitor.Get<TextBox>("textBoxHost").Text);
+                Assert.Equal(new[] { "Pressure alarm", "", "Temperature alarm" }, ((ArrayList)monitor.List("Temperatures").Items[3].Tag).Cast<string>());
             }
         }
 
@@ -262,6 +271,48 @@ namespace TACMonitor.Tests
                 Assert.EndsWith(" 9600 1 -p tac5_app_v2.10.0.5.mot -x tac5_xeeprom_v1.mot", arLog[1]);
                 Assert.EndsWith("TempTACMonitor", arLog[0]);
                 Assert.StartsWith("Operation refused", sMessage);
+
+                // Stopped, Upgrade leaves polling stopped
+                Monitor.OnModal("FormUpgrade", formUpgrade => formUpgrade.Close());
+                monitor.Call("upgradeToolStripMenuItem_Click", null, EventArgs.Empty);
+                Assert.False(monitor.Polling);
+            }
+        }
+
+        static string UpgradeText(FormUpgrade formUpgrade, string sTextBox)
+        {
+            return ((TextBox)formUpgrade.Controls.Find(sTextBox, false)[0]).Text;
+        }
+
+        [Fact]
+        public void UpgradeTakesTheLimitFromTheFilesThereAndANewerSerialListFromTheZip()
+        {
+            // No limit file for this board yet
+            using (FormUpgrade formUpgrade = new FormUpgrade("", "9600", 1, 26003, 2, 9, 1, 15, 4096, 37122, 0, 0))
+                Assert.Equal("", UpgradeText(formUpgrade, "textBoxVSmax"));
+
+            string sList = Path.Combine(Board.Dir, "Shipped_Serial_Numbers.csv");
+            string sUnzipped = Path.Combine(Board.Dir, "TempTACMonitor");
+            try
+            {
+                using (FormUpgrade formUpgrade = new FormUpgrade("", "9600", 1, 26000, 2, 9, 1, 15, 4096, 37122, 0, 0))
+                {
+                    Assert.Equal("Attention, the board can be updated to max v2.99.99.9999", UpgradeText(formUpgrade, "textBoxVSmax"));
+                    // The zip brings the serial list alone: the board's hardware is 2.0
+                    if (Directory.Exists(sUnzipped))
+                        Directory.Delete(sUnzipped, true);
+                    Directory.CreateDirectory(sUnzipped);
+                    File.WriteAllText(Path.Combine(sUnzipped, "Shipped_Serial_Numbers.csv"), "sn_edna_format\tHW_version\n20190001\t2.0\n");
+                    typeof(FormUpgrade).GetMethod("timerCheckUnzippedFiles_Tick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(formUpgrade, new object[] { null, EventArgs.Empty });
+                    Assert.Equal("2.0", UpgradeText(formUpgrade, "textBoxVH"));
+                    Assert.Equal("", UpgradeText(formUpgrade, "textBoxVSmax"));
+                }
+            }
+            finally
+            {
+                string sListShipped = Path.Combine(Monitor.RepoDir, "005_TACMonitor", "Shipped_Serial_Numbers.csv");
+                File.Copy(sListShipped, sList, true);
+                File.SetLastWriteTime(sList, File.GetLastWriteTime(sListShipped));
             }
         }
 
