@@ -177,13 +177,13 @@ namespace TACMonitor.Tests
 
                 // Too many registers: an exception reply
                 modbus.ReadReg(1, 40001, 126);
-                Assert.True(Board.Until(() => arExchanges.Any(e => e.ErrorCode == -3)));
+                Assert.True(Board.Until(() => { lock (arLog) return arExchanges.Any(e => e.ErrorCode == -3); }));
 
                 // No answer: a timeout, a bad frame for Form1
                 board.Send("mute 1");
                 Assert.True(board.WaitFor("mute 1"));
                 modbus.ReadReg(1, 40010, 1);
-                Assert.True(Board.Until(() => arExchanges.Any(e => e.ErrorCode == -1)));
+                Assert.True(Board.Until(() => { lock (arLog) return arExchanges.Any(e => e.ErrorCode == -1); }));
                 modbus.EndCom();
             }
             Assert.Equal(-1, Modbus.CreateModbus(Modbus.ModbusType.TCP_IP).Initialize("127.0.0.1", 1));
