@@ -116,7 +116,7 @@ namespace TACMonitor.Tests
         public Monitor(Action<XmlElement> configure = null)
         {
             XmlDocument docConfig = new XmlDocument();
-            docConfig.Load(Path.Combine(RepoDir, "005_TACMonitor", "Config.xml"));
+            docConfig.Load(Path.Combine(RepoDir, "TACMonitor", "Config.xml"));
             if (configure != null)
                 configure((XmlElement)docConfig.GetElementsByTagName("Config")[0]);
             docConfig.Save(ConfigFile);

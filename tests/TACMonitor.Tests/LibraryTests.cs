@@ -231,7 +231,7 @@ namespace TACMonitor.Tests
             zalleTo.VH_MIN = "2.0";
             Assert.True(zalleTo.CheckOldVH());
 
-            string sFile = Path.Combine(Monitor.RepoDir, "005_TACMonitor", "Shipped_Serial_Numbers.csv");
+            string sFile = Path.Combine(Monitor.RepoDir, "TACMonitor", "Shipped_Serial_Numbers.csv");
             Assert.Equal("2.1", zalleTo.LookForVH(sFile, "20190002"));
             Assert.Equal("1.0", zalleTo.LookForVH(sFile, "2019000"));
             Assert.Equal("999.999.999", zalleTo.LookForVH(sFile, "77", 3));
@@ -331,7 +331,7 @@ namespace TACMonitor.Tests
         public void DataLogReadsTheConfigAndSavesVersionAndRegisterValues()
         {
             XmlDocument docConfig = new XmlDocument();
-            docConfig.Load(Path.Combine(Monitor.RepoDir, "005_TACMonitor", "Config.xml"));
+            docConfig.Load(Path.Combine(Monitor.RepoDir, "TACMonitor", "Config.xml"));
             DataLog.LoadDataLogFromDoc(docConfig);
             Assert.Equal(new ushort[] { 1, 2, 40202, 40425, 40540 }, DataLog.ListDataLog.Select(d => d.REGISTER).ToArray());
             DataLog dataLog = DataLog.ListDataLog[4];

@@ -310,7 +310,7 @@ namespace TACMonitor.Tests
             }
             finally
             {
-                string sListShipped = Path.Combine(Monitor.RepoDir, "005_TACMonitor", "Shipped_Serial_Numbers.csv");
+                string sListShipped = Path.Combine(Monitor.RepoDir, "TACMonitor", "Shipped_Serial_Numbers.csv");
                 File.Copy(sListShipped, sList, true);
                 File.SetLastWriteTime(sList, File.GetLastWriteTime(sListShipped));
             }
