@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
@@ -175,7 +175,7 @@ namespace DataTACLib
 
         // Boolean to set when factory reset has been done (before reset, some registers are not available
         // because control board has to start, to analyse if group 40 has to use A/Q (Pa) values or V(Volt) - related to I3
-        protected DataTAC.FACTORY_RESET m_bFactoryResetDone = DataTAC.FACTORY_RESET.NOT_DONE;
+        protected DataTAC.FACTORY_RESET m_factoryResetDone = DataTAC.FACTORY_RESET.NOT_DONE;
 
         // Folder of application
         protected string m_sDirApp = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
@@ -1373,11 +1373,11 @@ namespace DataTACLib
         {
             get
             {
-                return m_bFactoryResetDone;
+                return m_factoryResetDone;
             }
             set
             {
-                m_bFactoryResetDone = value;
+                m_factoryResetDone = value;
             }
         }
 
@@ -2130,7 +2130,7 @@ namespace DataTACLib
             // Slot start is stored as hour × 100 + minute. 730 gives hour 7 and minute 30.
             // Register 41000 + day × 60 + slot × 10; day 1, slot 2 is 41080. Non-positive values
             // are returned unchanged.
-            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41000 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), ref nValue, !MODBUS_MASTER, true))
+            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41000 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), ref nValue, !MODBUS_MASTER, true))
                 return false;
             else
             {
@@ -2141,7 +2141,7 @@ namespace DataTACLib
 
         public bool GetTimeSlotHour(ref short nValue, short nIndexTimeSlot, short nIndexDay)
         {
-            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41000 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), ref nValue, !MODBUS_MASTER, true))
+            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41000 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), ref nValue, !MODBUS_MASTER, true))
                 return false;
             else
             {
@@ -2157,7 +2157,7 @@ namespace DataTACLib
         public bool GetTimeSlotWorkingMode(ref DataTAC.OPERATING_MODE operatingMode, short nIndexTimeSlot, short nIndexDay)
         {
             short nValue = (short)operatingMode;
-            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41001 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), ref nValue, !MODBUS_MASTER, true))
+            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41001 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), ref nValue, !MODBUS_MASTER, true))
                 return false;
             else
             {
@@ -2168,23 +2168,23 @@ namespace DataTACLib
 
         public void SetTimeSlotWorkingMode(DataTAC.OPERATING_MODE operatingMode, short nIndexTimeSlot, short nIndexDay)
         {
-            WriteValueToControlBoard((short)operatingMode, (ushort)(41001 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), false);
+            WriteValueToControlBoard((short)operatingMode, (ushort)(41001 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), false);
         }
 
         public bool GetTimeSlotSetpoint(ref short nValue, short nIndexTimeSlot, short nIndexDay)
         {
-            return GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41003 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), ref nValue, !MODBUS_MASTER, true);
+            return GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41003 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), ref nValue, !MODBUS_MASTER, true);
         }
 
         public void SetTimeSlotSetpoint(short nValue, short nIndexTimeSlot, short nIndexDay)
         {
-            WriteValueToControlBoard(nValue, (ushort)(41003 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), false);
+            WriteValueToControlBoard(nValue, (ushort)(41003 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), false);
         }
 
         public bool GetTimeSlotSetpointHeat(ref double dValue, short nIndexTimeSlot, short nIndexDay)
         {
             short nValue = -2;
-            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41005 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), ref nValue, !MODBUS_MASTER, true))
+            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41005 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), ref nValue, !MODBUS_MASTER, true))
                 return false;
             else
             {
@@ -2196,13 +2196,13 @@ namespace DataTACLib
         public void SetTimeSlotSetpointHeat(double dValue, short nIndexTimeSlot, short nIndexDay)
         {
             // Tenths, truncated: 21.57 becomes 215.
-            WriteValueToControlBoard((int)(dValue * 10), (ushort)(41005 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), false);
+            WriteValueToControlBoard((int)(dValue * 10), (ushort)(41005 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), false);
         }
 
         public bool GetTimeSlotSetpointCool(ref double dValue, short nIndexTimeSlot, short nIndexDay)
         {
             short nValue = -2;
-            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41006 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), ref nValue, !MODBUS_MASTER, true))
+            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(41006 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), ref nValue, !MODBUS_MASTER, true))
                 return false;
             else
             {
@@ -2213,13 +2213,13 @@ namespace DataTACLib
 
         public void SetTimeSlotSetpointCool(double dValue, short nIndexTimeSlot, short nIndexDay)
         {
-            WriteValueToControlBoard((int)(dValue * 10), (ushort)(41006 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), false);
+            WriteValueToControlBoard((int)(dValue * 10), (ushort)(41006 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), false);
         }
 
         public void SetTimeSlotStart(short nHour, short nMinute, short nIndexTimeSlot, short nIndexDay)
         {
             // -1 is written when either part is negative.
-            WriteValueToControlBoard((nHour >= 0 && nMinute >= 0) ? nHour * 100 + nMinute : -1, (ushort)(41000 + nIndexDay * 10 * 6 + nIndexTimeSlot * 10), false);
+            WriteValueToControlBoard((nHour >= 0 && nMinute >= 0) ? nHour * 100 + nMinute : -1, (ushort)(41000 + nIndexDay * IDREGTS_RGMODE_HEURE * NB_TIMESLOT + nIndexTimeSlot * IDREGTS_RGMODE_HEURE), false);
         }
 
         public bool GetSeasonPeriod(DataTAC.SEASON_FEATURE seasonFeature, ref short nDayStart, ref short nMonthStart, ref short nDayEnd, ref short nMonthEnd)
@@ -3628,7 +3628,7 @@ namespace DataTACLib
         {
             bInteger = true;
 
-            double nFactor = 1;
+            double dFactor = 1;
             // Values in tenths: 21.5 °C is 215 raw. Fan setpoints use this branch only when their
             // unit is "V".
             if (valueType == DataTAC.VALUE_TYPE.TEMPERATURE ||
@@ -3640,7 +3640,7 @@ namespace DataTACLib
                 GetFlowSetpointUnit((short)(valueType == DataTAC.VALUE_TYPE.FAN_SETPOINT_SUP ? 1 : 3)) == "V"))
             {
                 bInteger = false;
-                nFactor = 10;
+                dFactor = 10;
             }
             else if ((valueType == DataTAC.VALUE_TYPE.PRESSURE_CP ||
                 valueType == DataTAC.VALUE_TYPE.FAN_SETPOINT_SUP ||
@@ -3657,11 +3657,11 @@ namespace DataTACLib
 
                 // Pa setpoints scale by 100 / register 43003, with 500 used while 43003 is
                 // missing or 0. Example: factor 0.2, so 500 Pa is 100 raw.
-                nFactor = 100.0 / nValue;
+                dFactor = 100.0 / nValue;
             }
             else if (valueType == DataTAC.VALUE_TYPE.DAY_FROM_HOURS)
             {
-                nFactor = 24;
+                dFactor = 24;
             }
             else if ((SIM_MODE && (valueType == DataTAC.VALUE_TYPE.AIRFLOW || valueType == DataTAC.VALUE_TYPE.FAN_SETPOINT_SUP || valueType == DataTAC.VALUE_TYPE.FAN_SETPOINT_EXH)))
             {
@@ -3676,13 +3676,13 @@ namespace DataTACLib
                 {
                     // How many %
                     if (sFlowUnit == "%")
-                        nFactor = m_nMaxAirflow / 100.0;
+                        dFactor = m_nMaxAirflow / 100.0;
                     else if (sFlowUnit == "l/s")
-                        nFactor = 3.5999971200023038;
+                        dFactor = 3.5999971200023038;
                 }
             }
 
-            return nFactor;
+            return dFactor;
         }
 
         public int ConvertExpressionToDataValue(string sEditedValue, DataTAC.VALUE_TYPE valueType)
@@ -3696,17 +3696,17 @@ namespace DataTACLib
         public string ConvertDataValueToExpression(DataTAC.VALUE_TYPE valueType, int nValue)
         {
             bool bInteger = false;
-            double nFactor = GetMeasuredUnitFactorConversion(valueType, ref bInteger);
+            double dFactor = GetMeasuredUnitFactorConversion(valueType, ref bInteger);
 
             // Factor 1 passes the raw value through. Integer types add 0.5 before truncating (60 h
             // as DAY_FROM_HOURS gives 3). Others show one decimal in the current culture (215
             // gives "21.5" as TEMPERATURE).
-            if (nFactor == 1)
+            if (dFactor == 1)
                 return string.Format("{0}", nValue);
             else if (bInteger)
-                return string.Format("{0}", (int)(nValue / nFactor + 0.5));
+                return string.Format("{0}", (int)(nValue / dFactor + 0.5));
             else
-                return string.Format("{0:0.0}", nValue / nFactor);
+                return string.Format("{0:0.0}", nValue / dFactor);
         }
 
         /// <summary>
@@ -3881,8 +3881,7 @@ namespace DataTACLib
         }
 
         /// <summary>
-        /// 6 time slots of 10 registers each per day. The time-slot methods spell this out as 10 *
-        /// 6.
+        /// 6 time slots of 10 registers each per day.
         /// </summary>
         const int NB_TIMESLOT = 6;
         const int IDREGTS_RGMODE_HEURE = 10;
