@@ -74,7 +74,7 @@ namespace TACMonitor
         private Label label9;
         private ComboBox comboBox_Parity;
         private Label labelParity;
-        private Button button1;
+        private Button buttonPolling;
         private ComboBox comboBox_Port;
         private Label labelPort;
         private ComboBox comboBox_Speed;
@@ -141,24 +141,24 @@ namespace TACMonitor
         {
             // A log is written only when a snapshot is forced or at least one register item is
             // checked. The loops stop at the first checked item.
-            Boolean sLog = bSnapShot;
+            Boolean bLog = bSnapShot;
             /// Check if checkbox active
             foreach (UserListView listView in m_arListReg)
             {
-                for (short nIndexClass = 0; listView != null && sLog == false && nIndexClass < listView.Items.Count; nIndexClass++)
+                for (short nIndexClass = 0; listView != null && bLog == false && nIndexClass < listView.Items.Count; nIndexClass++)
                 {
                     if (listView.Items[nIndexClass].Checked)
                     {
-                        sLog = true;
+                        bLog = true;
                     }
                 }
-                if (sLog)
+                if (bLog)
                 {
                     break;
                 }
             }
 
-            if (sLog == false)
+            if (bLog == false)
             {
                 return;
             }
@@ -215,7 +215,7 @@ namespace TACMonitor
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonPolling_Click(object sender, EventArgs e)
         {
             Polling();
         }
@@ -255,7 +255,7 @@ namespace TACMonitor
                     m_dataTAC.m_modbus.m_modbusEventHandler.RaiseComDataRxEvent += modbus_ComDataRxEvent;
                 }
 
-                this.button1.Text = "Stop Polling";
+                this.buttonPolling.Text = "Stop Polling";
                 m_nQGoodSend = 0;
                 m_nQBadSend = 0;
                 this.m_arEventWriteDone = new List<ComWriteDoneEventArgs>();
@@ -281,7 +281,7 @@ namespace TACMonitor
             }
             else
             {
-                this.button1.Text = "Start Polling";
+                this.buttonPolling.Text = "Start Polling";
                 m_dataTAC.EndCom();
             }
 
@@ -765,7 +765,7 @@ namespace TACMonitor
             this.SetupComCtrl(modbusType);
 
             // Only sub-item 2 (Value) can be edited in the register lists.
-            int[] arSubIndexWriteable = { 2 };
+            int[] arSubIndexWritable = { 2 };
             this.m_nIndexStartDyn = 1;
 
             // Read Visu
@@ -805,7 +805,7 @@ namespace TACMonitor
                                     list.View = View.Details;
                                     list.GridLines = true;
                                     list.Dock = System.Windows.Forms.DockStyle.Fill;
-                                    list.SetSubIndexWritable(arSubIndexWriteable);
+                                    list.SetSubIndexWritable(arSubIndexWritable);
                                     this.tabControl.TabPages[this.tabControl.TabPages.Count-1].Controls.Add(list);
                                     list.RaiseListItemWrittenEvent += new System.EventHandler<ListItemWrittenEventArgs>(this.list_ListItemWrittenEvent);
 
@@ -852,7 +852,7 @@ namespace TACMonitor
                         string sItemName = "0";
 
                         // Image index -1 means no image; Type_bits="1" sets image 0.
-                        int p = -1;
+                        int nImageIndex = -1;
                         // Tag ends as 0 (plain 16-bit), 1 (Type_32="1") or the bit-label list, and
                         // attribute order decides. Type_32 after bit0 replaces the list with 1,
                         // and later bitN attributes still fill the list but no longer reach the
@@ -888,7 +888,7 @@ namespace TACMonitor
                             // Type 16/32-bits
                             else if ((nodeItem.Attributes[nIndexAttribute].Name == "Type_bits") && (nodeItem.Attributes[nIndexAttribute].Value == "1"))
                             {
-                                p = 0;
+                                nImageIndex = 0;
                             }
                             else if (nodeItem.Attributes[nIndexAttribute].Name == "bit0")
                             {
@@ -1038,7 +1038,7 @@ namespace TACMonitor
                             }
                         }
                         // Create item
-                        item = new ListViewItem((string)arDefValue[0], p);
+                        item = new ListViewItem((string)arDefValue[0], nImageIndex);
                         arDefValue.RemoveAt(0);
                         item.Tag = tag;
                         list.Items.Add(item);
@@ -1413,7 +1413,7 @@ namespace TACMonitor
         private void timerPort_Tick(object sender, EventArgs e)
         {
             // Start is allowed for serial only with a port chosen, and always for TCP/IP.
-            this.button1.Enabled = ((m_dataTAC.m_modbus != null) && ((m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.SERIAL && comboBox_Port.Text != "") || (m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.TCP_IP)));
+            this.buttonPolling.Enabled = ((m_dataTAC.m_modbus != null) && ((m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.SERIAL && comboBox_Port.Text != "") || (m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.TCP_IP)));
             // The port list is not rescanned while polling, in TCP/IP mode, or while the user is
             // using the port combo.
             if (m_bContinue || comboBox_ComType.Text != "RTU" || comboBox_Port.Focused || comboBox_Port.DroppedDown)
@@ -1465,7 +1465,7 @@ namespace TACMonitor
             // With a single port, or several ports and nothing selected, the first port is
             // selected.
             comboBox_Port.SelectedIndex = (comboBox_Port.Items.Count == 1 || (comboBox_Port.Items.Count > 1 && index < 0)) ? 0 : index;
-            this.button1.Enabled = ((m_dataTAC.m_modbus != null) && ((m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.SERIAL && comboBox_Port.Text != "") || (m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.TCP_IP)));
+            this.buttonPolling.Enabled = ((m_dataTAC.m_modbus != null) && ((m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.SERIAL && comboBox_Port.Text != "") || (m_dataTAC.m_modbus.m_modbusType == ModbusLib.Modbus.ModbusType.TCP_IP)));
         }
 
         private bool IsMaster()
@@ -1547,7 +1547,7 @@ namespace TACMonitor
             this.label9 = new System.Windows.Forms.Label();
             this.comboBox_Parity = new System.Windows.Forms.ComboBox();
             this.labelParity = new System.Windows.Forms.Label();
-            this.button1 = new System.Windows.Forms.Button();
+            this.buttonPolling = new System.Windows.Forms.Button();
             this.comboBox_Port = new System.Windows.Forms.ComboBox();
             this.labelPort = new System.Windows.Forms.Label();
             this.comboBox_Speed = new System.Windows.Forms.ComboBox();
@@ -1678,7 +1678,7 @@ namespace TACMonitor
             this.tabPageConfig.Controls.Add(this.label9);
             this.tabPageConfig.Controls.Add(this.comboBox_Parity);
             this.tabPageConfig.Controls.Add(this.labelParity);
-            this.tabPageConfig.Controls.Add(this.button1);
+            this.tabPageConfig.Controls.Add(this.buttonPolling);
             this.tabPageConfig.Controls.Add(this.comboBox_Port);
             this.tabPageConfig.Controls.Add(this.labelPort);
             this.tabPageConfig.Controls.Add(this.comboBox_Speed);
@@ -1851,16 +1851,16 @@ namespace TACMonitor
             this.labelParity.TabIndex = 7;
             this.labelParity.Text = "Parity";
             // 
-            // button1
+            // buttonPolling
             // 
-            this.button1.Location = new System.Drawing.Point(1632, 44);
-            this.button1.Margin = new System.Windows.Forms.Padding(12);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(426, 67);
-            this.button1.TabIndex = 6;
-            this.button1.Text = "Start polling";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.buttonPolling.Location = new System.Drawing.Point(1632, 44);
+            this.buttonPolling.Margin = new System.Windows.Forms.Padding(12);
+            this.buttonPolling.Name = "buttonPolling";
+            this.buttonPolling.Size = new System.Drawing.Size(426, 67);
+            this.buttonPolling.TabIndex = 6;
+            this.buttonPolling.Text = "Start polling";
+            this.buttonPolling.UseVisualStyleBackColor = true;
+            this.buttonPolling.Click += new System.EventHandler(this.buttonPolling_Click);
             // 
             // comboBox_Port
             // 

@@ -35,7 +35,7 @@ namespace TACMonitor.Tests
         static Monitor StartPolling(Board board)
         {
             Monitor monitor = new Monitor(c => c.SetAttribute("HostPort", board.Port.ToString()));
-            monitor.Call("button1_Click", null, EventArgs.Empty);
+            monitor.Call("buttonPolling_Click", null, EventArgs.Empty);
             Assert.True(monitor.Polling);
             Assert.True(Board.Until(() => monitor.Value("General", "40003") == "26000", 20, monitor.Tick));
             return monitor;
@@ -80,7 +80,7 @@ namespace TACMonitor.Tests
 
                 // Nothing listens on port 2: the form stays stopped, the settings are saved
                 monitor.Get<TextBox>("textBoxPort").Text = "2";
-                monitor.Call("button1_Click", null, EventArgs.Empty);
+                monitor.Call("buttonPolling_Click", null, EventArgs.Empty);
                 Assert.False(monitor.Polling);
                 Assert.Contains("HostPort=\"2\"", File.ReadAllText(Monitor.ConfigFile));
 
@@ -109,7 +109,7 @@ namespace TACMonitor.Tests
                 Assert.Contains("Sent Frames ok", monitor.Get<StatusStrip>("statusStrip").Items[0].Text);
                 Assert.True(monitor.Get<int>("m_nQGoodSend") > 0);
 
-                monitor.Call("button1_Click", null, EventArgs.Empty);
+                monitor.Call("buttonPolling_Click", null, EventArgs.Empty);
                 Assert.False(monitor.Polling);
             }
         }
