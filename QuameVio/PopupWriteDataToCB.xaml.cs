@@ -207,19 +207,17 @@ namespace QuameVio
                     bool bAfterQT5version = true;
                     bool bQT5version = false;
 
-                    DateTime dataTimeNow = DateTime.Now;
-
                     while (readerStream.Peek() >= 0)
                     {
                         string sLine = readerStream.ReadLine();
-                        string[] m_arrayToken = sLine.Split(charSeparator);
+                        string[] arrayToken = sLine.Split(charSeparator);
                         // The first line decides the format. For the ';' format every line passes
                         // through this block, which is why a recognised date stamp switches nCode
                         // to 3.
                         if (nCode == 2 || bAfterQT5version)  // Only for QT5 version and earlier version than QT5
                         {
                             bAfterQT5version = false;
-                            bQT5version |= m_arrayToken.Length == 2;
+                            bQT5version |= arrayToken.Length == 2;
 
                             // Line with date stamp in the 1st line
                             if (sLine.Count(x => x == '.') == 2 && sLine.Count(x => x == ':') >= 1 && sLine.LastIndexOf('.') < sLine.IndexOf(':'))
@@ -264,12 +262,12 @@ namespace QuameVio
                             bAfterQT5version = false;
                             // In this layout a line needs at least five fields, the fifth holding
                             // the stamp. Shorter lines are skipped.
-                            if (m_arrayToken.Length < 5)
+                            if (arrayToken.Length < 5)
                             {
                                 continue;
                             }
 
-                            arrayDateStamp = m_arrayToken[4].Split(charSepPeriod);    // Date Stamp only, no version number.
+                            arrayDateStamp = arrayToken[4].Split(charSepPeriod);    // Date Stamp only, no version number.
                         }
                         ushort nReg = 0;
                         ushort nLength = 1;
@@ -277,12 +275,12 @@ namespace QuameVio
 
                         try
                         {
-                            nReg = (ushort)Convert.ToInt32(m_arrayToken[0]);
+                            nReg = (ushort)Convert.ToInt32(arrayToken[0]);
                             // Only the text format (nCode 1) reads the register width from the
                             // file, in its fourth column. Otherwise the width stays 1.
-                            nLength = (nCode == 1 && m_arrayToken.Length > 3 ? (ushort)Convert.ToInt32(m_arrayToken[3]) : nLength);
+                            nLength = (nCode == 1 && arrayToken.Length > 3 ? (ushort)Convert.ToInt32(arrayToken[3]) : nLength);
                             // An empty value field restores 0.
-                            nData = m_arrayToken[colValue] == "" ? 0 : Convert.ToInt32(m_arrayToken[colValue]);
+                            nData = arrayToken[colValue] == "" ? 0 : Convert.ToInt32(arrayToken[colValue]);
                         }
                         catch (FormatException ex)
                         {

@@ -70,7 +70,6 @@ namespace TACMonitor
 
         private void textBoxInPlace_MouseLeave(object sender, EventArgs e)
         {
-            DialogResult dr = this.DialogResult;
         }
 
         protected override void Dispose(bool disposing)

@@ -43,7 +43,7 @@ namespace TACMonitor
             m_sComPort = sComPort;
             m_sBaudrate = sBaudrate;
             m_nModbusAddress = nModbusAddress;
-            m_nCID = (int)nCID;
+            m_nCID = nCID;
             InitializeComponent();
             if (m_sDirApp.IndexOf("file:\\") == 0)
                 m_sDirApp = m_sDirApp.Remove(0, 6);
@@ -145,8 +145,8 @@ namespace TACMonitor
             {
                 timerCheckUnzippedFiles.Enabled = false;
                 buttonUpgrade.Enabled = true;
-                System.IO.FileInfo fi1 = new System.IO.FileInfo(m_sUnzippedFolder + "\\Shipped_Serial_Numbers.csv");
-                System.IO.FileInfo fi2 = new System.IO.FileInfo(m_sDirApp + "\\Shipped_Serial_Numbers.csv");
+                FileInfo fi1 = new FileInfo(m_sUnzippedFolder + "\\Shipped_Serial_Numbers.csv");
+                FileInfo fi2 = new FileInfo(m_sDirApp + "\\Shipped_Serial_Numbers.csv");
                 if (!fi2.Exists || fi1.LastWriteTime > fi2.LastWriteTime) // vérifie si le fichier a bien été modifié
                 {
                     fi1.CopyTo(fi2.FullName, true);
