@@ -853,35 +853,35 @@ namespace DataTACLib
         public bool GetVersionCB()
         {
             // Stops at the first missing register. Fields already copied keep their new values.
-            short m_sRender = 0;
+            short nValue = 0;
 
             // MA
-            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40005, ref m_sRender, !MODBUS_MASTER, false))
+            if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40005, ref nValue, !MODBUS_MASTER, false))
                 return false;
             else
             {
-                m_zalleTo.VER_MAJ = m_sRender;
+                m_zalleTo.VER_MAJ = nValue;
 
                 // MI
-                if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40006, ref m_sRender, !MODBUS_MASTER, false))
+                if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40006, ref nValue, !MODBUS_MASTER, false))
                     return false;
                 else
                 {
-                    m_zalleTo.VER_MIN = m_sRender;
+                    m_zalleTo.VER_MIN = nValue;
 
                     // RE
-                    if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40007, ref m_sRender, !MODBUS_MASTER, false))
+                    if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40007, ref nValue, !MODBUS_MASTER, false))
                         return false;
                     else
                     {
-                        m_zalleTo.VER_REV = m_sRender;
+                        m_zalleTo.VER_REV = nValue;
 
                         // BU
-                        if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40009, ref m_sRender, !MODBUS_MASTER, false))
+                        if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40009, ref nValue, !MODBUS_MASTER, false))
                             return false;
                         else
                         {
-                            m_zalleTo.VER_BUILD = m_sRender;
+                            m_zalleTo.VER_BUILD = nValue;
 
                             return true;
                         }
@@ -3787,7 +3787,7 @@ namespace DataTACLib
         /// Recomputes the registers the board would derive, on each simulated poll. 40020/40021
         /// mirror the 32-bit 40600, so GetRecType works in simulation. 40022 to 40031 copy or
         /// derive from 40602 to 40608. 40426 toggles between 1 and 6 with 40608. 40055 takes the
-        /// unit codes GetFlowSetpointUnit decodes. 40087 = 3 is CONTROLED_BY.VIEWER.
+        /// unit codes GetFlowSetpointUnit decodes.
         /// </summary>
         private void AdaptSimPar()
         {
@@ -3877,7 +3877,7 @@ namespace DataTACLib
             SetSimValue(40406, nWeekday, false);
 
             // Controlled by viewer
-            SetSimValue(40087, 3, false);
+            SetSimValue(40087, (int)DataTAC.CONTROLED_BY.VIEWER, false);
         }
 
         /// <summary>
