@@ -19,7 +19,7 @@ namespace TACMonitor.Tests
     }
 
     /// <summary>
-    /// The libraries' jobs as their callers use them: DataTAC (simulated or on an unopened
+    /// What the libraries do, as their callers use them: DataTAC (simulated or on an unopened
     /// link), ZalleTo, dataFunction and DataLog.
     /// </summary>
     public class LibraryTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace TACMonitor.Tests
 {
     /// <summary>
-    /// TACMonitor's jobs, through Form1 as Program builds it, against the board stand-in over
+    /// What TACMonitor does, through Form1 as Program builds it, against the board stand-in over
     /// TCP/IP (needs an X display).
     /// </summary>
     public class MonitorTests
