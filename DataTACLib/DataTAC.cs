@@ -476,7 +476,7 @@ namespace DataTACLib
                     // raises events on this object.
                     if (m_modbus != null)
                     {
-                        m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent -= modbus_ComWriteMultiFromMasterEventArgs;
+                        m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent -= modbus_ComWriteMultiFromMasterEvent;
                         m_modbus.m_modbusEventHandler.RaiseComExceptionEvent -= this.modbus_ComExceptionEvent;
 
                         m_modbus.EndCom();
@@ -500,7 +500,7 @@ namespace DataTACLib
                         // Register numbers in this class are 4xxxx addresses; the offset is set
                         // here for the ModbusLib instance.
                         m_modbus.SetOffsetAddress(40001);
-                        m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent += new EventHandler<ModbusLib.ComWriteMultiFromMasterEventArgs>(modbus_ComWriteMultiFromMasterEventArgs);
+                        m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent += new EventHandler<ModbusLib.ComWriteMultiFromMasterEventArgs>(modbus_ComWriteMultiFromMasterEvent);
                         m_modbus.m_modbusEventHandler.RaiseComExceptionEvent += new EventHandler<ModbusLib.ComExceptionEventArgs>(modbus_ComExceptionEvent);
                     }
 
@@ -583,7 +583,7 @@ namespace DataTACLib
                 }
                 
                 // Board ID read from DIP configuration SW104 for TAC5
-                short nCID = -2;
+                short nValue = -2;
                 GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40003, ref m_nCIDFromBoard, !MODBUS_MASTER, false);
                 // In simulation a board ID of 0 is replaced with 26006, which GetTypeCB maps to
                 // TAC6.
@@ -591,52 +591,52 @@ namespace DataTACLib
                     m_nCIDFromBoard = 26006;
 
                 // Application verion read from TAC
-                nCID = -2;
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40005, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.VER_MAJ = nCID;
+                nValue = -2;
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40005, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.VER_MAJ = nValue;
 
-                nCID = -2;
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40006, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.VER_MIN = nCID;
+                nValue = -2;
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40006, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.VER_MIN = nValue;
 
-                nCID = -2;
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40007, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.VER_REV = nCID;
+                nValue = -2;
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40007, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.VER_REV = nValue;
 
-                nCID = -2;
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40009, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.VER_BUILD = nCID;
+                nValue = -2;
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40009, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.VER_BUILD = nValue;
 
-                nCID = -2;
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 48004, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.BOOT_MAJ = nCID;
+                nValue = -2;
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 48004, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.BOOT_MAJ = nValue;
 
-                nCID = -2;
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 48005, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.BOOT_MIN = nCID;
+                nValue = -2;
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 48005, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.BOOT_MIN = nValue;
 
-                nCID = -2;
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 48006, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.BOOT_REV = nCID;
+                nValue = -2;
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 48006, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.BOOT_REV = nValue;
 
                 // Serial number read from TAC
-                nCID = -2;
+                nValue = -2;
                 // Only the serial-number words count towards bAllRegRead. Versions are checked
                 // through the >= 0 test below.
-                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49154, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.SN1 = nCID;
+                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49154, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.SN1 = nValue;
 
-                nCID = -2;
-                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49155, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.SN2 = nCID;
+                nValue = -2;
+                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49155, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.SN2 = nValue;
 
-                nCID = -2;
-                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49156, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.SN3 = nCID;
+                nValue = -2;
+                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49156, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.SN3 = nValue;
 
-                nCID = -2;
-                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49157, ref nCID, !MODBUS_MASTER, false);
-                m_zalleTo.SN4 = nCID;
+                nValue = -2;
+                bAllRegRead &= GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 49157, ref nValue, !MODBUS_MASTER, false);
+                m_zalleTo.SN4 = nValue;
 
                 // Read again on the next call until every register is there
                 if (!bAllRegRead || m_zalleTo.VER_MAJ < 0 || m_zalleTo.VER_MIN < 0 || m_zalleTo.VER_REV < 0 || m_zalleTo.VER_BUILD < 0)
@@ -768,7 +768,7 @@ namespace DataTACLib
 
             if (m_modbus != null)
             {
-                m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent -= modbus_ComWriteMultiFromMasterEventArgs;
+                m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent -= modbus_ComWriteMultiFromMasterEvent;
                 m_modbus.m_modbusEventHandler.RaiseComExceptionEvent -= this.modbus_ComExceptionEvent;
 
                 m_modbus.EndCom();
@@ -777,7 +777,7 @@ namespace DataTACLib
             // Parameters for ModbusType
             m_modbus = ModbusLib.Modbus.CreateModbus(m_modbusType);
             m_modbus.SetOffsetAddress(40001);
-            m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent += new EventHandler<ModbusLib.ComWriteMultiFromMasterEventArgs>(modbus_ComWriteMultiFromMasterEventArgs);
+            m_modbus.m_modbusEventHandler.RaiseComWriteMultiFromMasterEvent += new EventHandler<ModbusLib.ComWriteMultiFromMasterEventArgs>(modbus_ComWriteMultiFromMasterEvent);
             m_modbus.m_modbusEventHandler.RaiseComExceptionEvent += new EventHandler<ModbusLib.ComExceptionEventArgs>(modbus_ComExceptionEvent);
 
             ushort[] ids = null;
@@ -983,24 +983,24 @@ namespace DataTACLib
 
         public bool GetInfoFeedback()
         {
-            short nVal = -1;
             short nValBW = -1;
             short nValRX = -1;
+            short nValFlowUnit = -1;
             // m_nMaxAirflow feeds the percentage factor in GetMeasuredUnitFactorConversion.
             m_nMaxAirflow = -1;
 
-            if (!(GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40026, ref nVal, !MODBUS_MASTER) &&
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40027, ref nValBW, !MODBUS_MASTER) &&
-                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40055, ref nValRX, !MODBUS_MASTER)) ||
+            if (!(GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40026, ref nValBW, !MODBUS_MASTER) &&
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40027, ref nValRX, !MODBUS_MASTER) &&
+                GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40055, ref nValFlowUnit, !MODBUS_MASTER)) ||
                 !GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), 40101, ref m_nMaxAirflow, !MODBUS_MASTER))
                 return false;
             else
             {
                 // Has bypass wheel ?
-                m_bBW = nVal == 1;
+                m_bBW = nValBW == 1;
 
                 // BW is taken from 40026 and RX from 40027.
-                this.RX = nValBW == 1;
+                this.RX = nValRX == 1;
 
                 return true;
             }
@@ -1430,12 +1430,11 @@ namespace DataTACLib
         /// that WriteValueToControlBoard compares against, and the timeout and retry state are
         /// cleared.
         /// </summary>
-        public virtual void WriteDoneEvent(ModbusLib.ComWriteDoneEventArgs arEventWriteDone)
+        public virtual void WriteDoneEvent(ModbusLib.ComWriteDoneEventArgs eventWriteDone)
         {
-            if (arEventWriteDone == null)
+            if (eventWriteDone == null)
                 return;
 
-            ModbusLib.ComWriteDoneEventArgs eventWriteDone = arEventWriteDone as ModbusLib.ComWriteDoneEventArgs;
             ushort nRegister = eventWriteDone.Register;
 
             if (m_mapRegisterToTimeWrite.ContainsKey(nRegister))
@@ -1475,7 +1474,7 @@ namespace DataTACLib
             }
         }
 
-        private void modbus_ComWriteMultiFromMasterEventArgs(object sender, EventArgs e)
+        private void modbus_ComWriteMultiFromMasterEvent(object sender, EventArgs e)
         {
             if (e == null || MODBUS_MASTER)
                 return;
