@@ -2542,17 +2542,17 @@ namespace DataTACLib
         {
             sValue = "";
 
-            short nReg = 0;
+            short nValue = 0;
             for (short nIndex = 0; nIndex < nLength; nIndex++)
             {
-                if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(nRegisterStart + nIndex), ref nReg, !MODBUS_MASTER, false))
+                if (!GetRegisterValueReceived((ushort)Convert.ToInt32(m_sModbusAddress), (ushort)(nRegisterStart + nIndex), ref nValue, !MODBUS_MASTER, false))
                     return false;
 
-                byte nCharByte = (byte)((nReg >> 8) & 0xff);
+                byte nCharByte = (byte)((nValue >> 8) & 0xff);
                 if (nCharByte > 0)
                     sValue += ((char)nCharByte).ToString();
 
-                nCharByte = (byte)(nReg & 0xff);
+                nCharByte = (byte)(nValue & 0xff);
                 if (nCharByte > 0)
                     sValue += ((char)nCharByte).ToString();
             }
